@@ -11,7 +11,12 @@ public static class LemonSqueezyValidator
     /// <summary>
     /// Validation posts a JSON body here; activation posts form data to a separate endpoint.
     /// </summary>
-    private const string ValidateUrl = "https://api.lemonsqueezy.com/v1/licenses/validate";
+    private static string ValidateUrl => BaseUrl + "v1/licenses/validate";
+
+    /// <summary>
+    /// PIPINGMANAGER_LEMONSQUEEZY_URL, read on each call, replaces the base address of both endpoints.
+    /// </summary>
+    private static string BaseUrl => Environment.GetEnvironmentVariable("PIPINGMANAGER_LEMONSQUEEZY_URL") ?? "https://api.lemonsqueezy.com/";
 
     /// <summary>
     /// Activation has no separate path: a key already active returns true, and a valid inactive key
@@ -102,7 +107,7 @@ public static class LemonSqueezyValidator
                 };
                 var content = new FormUrlEncodedContent(formData);
 
-                var activationUrl = "https://api.lemonsqueezy.com/v1/licenses/activate";
+                var activationUrl = BaseUrl + "v1/licenses/activate";
                 var response = client.PostAsync(activationUrl, content).GetAwaiter().GetResult();
 
                 if (response.IsSuccessStatusCode)

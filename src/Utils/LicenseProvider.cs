@@ -16,7 +16,7 @@ namespace PipingManager.Utils
         private const string _secret = "<APP_SECRET>";
 
         // URL вашого сервера
-        private const string _ownServerUrl = "https://license.example/";
+        private static string _ownServerUrl => Environment.GetEnvironmentVariable("PIPINGMANAGER_LICENSE_SERVER_URL") ?? "https://license.example/";
         /// <summary>
         /// Перевіряє статус ліцензії на сервері.
         /// </summary>
