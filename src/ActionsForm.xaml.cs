@@ -385,9 +385,9 @@ namespace PipingManager
 
                 case "Position":
                     double x = 0, y = 0, z = 0;
-                    bool parseX = double.TryParse(PositionXInput.Text, NumberStyles.Any, CultureInfo.InvariantCulture, out x);
-                    bool parseY = double.TryParse(PositionYInput.Text, NumberStyles.Any, CultureInfo.InvariantCulture, out y);
-                    bool parseZ = double.TryParse(PositionZInput.Text, NumberStyles.Any, CultureInfo.InvariantCulture, out z);
+                    bool parseX = double.TryParse(PositionXInput.Text.Replace(',', '.'), NumberStyles.Any, CultureInfo.InvariantCulture, out x);
+                    bool parseY = double.TryParse(PositionYInput.Text.Replace(',', '.'), NumberStyles.Any, CultureInfo.InvariantCulture, out y);
+                    bool parseZ = double.TryParse(PositionZInput.Text.Replace(',', '.'), NumberStyles.Any, CultureInfo.InvariantCulture, out z);
 
                     if (!parseX || !parseY || !parseZ)
                     {
@@ -481,7 +481,7 @@ namespace PipingManager
 
                 case "Connect":
                     var len = 0.0;
-                    bool parseLength = double.TryParse(ActionConnectLengthText.Text,
+                    bool parseLength = double.TryParse(ActionConnectLengthText.Text.Replace(',', '.'),
                                          NumberStyles.Any,
                                          CultureInfo.InvariantCulture,
                                          out len);

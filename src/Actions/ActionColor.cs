@@ -1,6 +1,7 @@
 using Autodesk.Revit.DB;
 using PipingManager.Utils;
 using System.Collections.Generic;
+using System.Linq;
 
 namespace PipingManager.Actions
 {
@@ -31,11 +32,13 @@ namespace PipingManager.Actions
                     overrideSettings.SetProjectionLineColor(color);
 
                     // 표면 채우기 패턴 ID 설정 (실선 채우기)
-                    var solidFillPatternId = FillPatternElement
-                        .GetFillPatternElementByName(doc, FillPatternTarget.Drafting, "<Solid fill>").Id;
-                    // The surface colour shows only with a fill pattern set, so the solid pattern
-                    // is looked up by name; if no "<Solid fill>" drafting pattern exists the
-                    // lookup result is null and .Id throws.
+                    var solidFillPatternId = new FilteredElementCollector(doc)
+                        .OfClass(typeof(FillPatternElement))
+                        .Cast<FillPatternElement>()
+                        .First(x => x.GetFillPattern().Target == FillPatternTarget.Drafting && x.GetFillPattern().IsSolidFill).Id;
+                    // The surface colour shows only with a fill pattern set, so the solid drafting
+                    // pattern is looked up by kind, not by its localized name; without one First
+                    // throws.
                     overrideSettings.SetSurfaceForegroundPatternId(solidFillPatternId);
 
                     // 표면 채우기 패턴 색상 설정

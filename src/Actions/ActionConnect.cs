@@ -173,7 +173,8 @@ public class ActionConnect
 
     /// <summary>
     /// Joins the two elements at their closest physical connectors of the same domain. Returns
-    /// false for missing, identical or differently-typed elements, or when any Revit call throws.
+    /// false for missing, identical or differently-typed elements, when the pipe-and-fitting
+    /// fallback joins nothing, or when any Revit call throws.
     /// </summary>
     private static bool ConnectMepElements(Document doc, Element elem1, Element elem2, double len)
     {
@@ -196,12 +197,12 @@ public class ActionConnect
 
         foreach (Connector c1 in cm1.Connectors)
         {
-            // Logical connectors have no physical position to join, so they are ignored here as in
-            // the open-connector search.
-            if (c1.ConnectorType == ConnectorType.Logical) continue;
+            // Logical connectors have no physical position to join, and connected ones are taken,
+            // so both are ignored here as in the open-connector search.
+            if (c1.ConnectorType == ConnectorType.Logical || c1.IsConnected) continue;
             foreach (Connector c2 in cm2.Connectors)
             {
-                if (c2.ConnectorType == ConnectorType.Logical) continue;
+                if (c2.ConnectorType == ConnectorType.Logical || c2.IsConnected) continue;
                 if (c1.Domain != c2.Domain) continue;
 
                 double dist = c1.Origin.DistanceTo(c2.Origin);
@@ -252,6 +253,7 @@ public class ActionConnect
                             XYZ otherPos = closest2.Origin;
                             ElementId pipeTypeId = doc.GetDefaultElementTypeId(ElementTypeGroup.PipeType);
                             ElementId levelId = elem1.LevelId;
+                            // Created between the two connectors, the pipe is already joined to both.
                             var tempPipe = Pipe.Create(doc, pipeTypeId, levelId, closest1, closest2);
                             Connector tempConn1 = null;
                             Connector tempConn2 = null;
@@ -266,14 +268,14 @@ public class ActionConnect
                             }
                             tempPipe.get_Parameter(BuiltInParameter.RBS_PIPE_DIAMETER_PARAM).Set(closest1.Radius * 2);
 
-                            closest1.ConnectTo(tempConn1);
-                            closest2.ConnectTo(tempConn2);
+                            if (!tempConn1.IsConnected) closest1.ConnectTo(tempConn1);
+                            if (!tempConn2.IsConnected) closest2.ConnectTo(tempConn2);
                         }
                     }
 
-                    // Runs after a move or after the short pipe was added; it is attempted in
-                    // every branch of this block.
-                    closest1.ConnectTo(closest2);
+                    // Joins the ends after a move, or when they already met; after the short pipe
+                    // was added closest1 is no longer open and nothing is left to join.
+                    if (!closest1.IsConnected) closest1.ConnectTo(closest2);
                 }
                 else
                 {
@@ -297,15 +299,13 @@ public class ActionConnect
                         
                         if (line1 != null && line2 != null)
                         {
-                            // Directions are flattened to plan view; the 2D cross product then
-                            // measures the horizontal angle between the lines, so vertical offsets
-                            // alone do not count as a turn.
-                            XYZ lineDir1 = new XYZ(line1.Direction.X, line1.Direction.Y, 0).Normalize();
-                            XYZ lineDir2 = new XYZ(line2.Direction.X, line2.Direction.Y, 0).Normalize();
+                            // The cross product of the directions measures the angle between the
+                            // lines in 3D, so a vertical pipe meeting a horizontal one is a turn too.
+                            XYZ lineDir1 = line1.Direction;
+                            XYZ lineDir2 = line2.Direction;
                             
-                            // Non-parallel in plan means the lines can meet, so an elbow is tried
-                            // first.
-                            if (Math.Abs(lineDir1.X * lineDir2.Y - lineDir1.Y * lineDir2.X) > 0.001)
+                            // Non-parallel lines can meet, so an elbow is tried first.
+                            if (lineDir1.CrossProduct(lineDir2).GetLength() > 0.001)
                             {
                                 try
                                 {
@@ -323,9 +323,9 @@ public class ActionConnect
                         }
                     }
                 }
-                // Reached when the elbow is not attempted; the result of this fallback is not
-                // checked, so true is returned whether or not it joined anything.
-                ConnectFittingWithPipe(doc, elem1, closest1, elem2, closest2);
+                // Reached when the elbow is not attempted; the pair counts as joined only when
+                // this fallback joined it.
+                return ConnectFittingWithPipe(doc, elem1, closest1, elem2, closest2);
             }
 
             return true;
@@ -338,8 +338,9 @@ public class ActionConnect
 
     /// <summary>
     /// Joins a fitting connector to a straight pipe without moving either. If the fitting projects
-    /// onto the pipe's interior, the pipe is split there and a tee plus a short pipe is added; if
-    /// it projects onto an open end, an elbow and short pipe are used.
+    /// onto the pipe's interior, the pipe is split there and a tee is added, with a short pipe when
+    /// the tee's branch does not reach the fitting; if it projects onto an open end, an elbow and
+    /// short pipe are used.
     /// </summary>
     public static bool ConnectParallelWithoutMoving(Document doc, MEPCurve existingPipe, Connector fittingConnector)
     {
@@ -368,7 +369,11 @@ public class ActionConnect
             if (distToStart > 0.01 && distToEnd > 0.01)
             {
                 // The existing pipe is shortened to the split point and a new pipe covers the
-                // rest, so the tee gets two run connectors at the same point.
+                // rest, so the tee gets two run connectors at the same point; an element joined at
+                // the far end is moved over to the new pipe.
+                Connector farEnd = existingPipe.ConnectorManager.Connectors.Cast<Connector>().FirstOrDefault(c => c.Origin.DistanceTo(line.GetEndPoint(1)) < 0.01);
+                Connector farLink = farEnd?.AllRefs.Cast<Connector>().FirstOrDefault(c => c.ConnectorType != ConnectorType.Logical);
+                if (farLink != null) farEnd.DisconnectFrom(farLink);
                 Line newLine = Line.CreateBound(line.GetEndPoint(0), targetPoint);
                 locationCurve.Curve = newLine;
                 
@@ -381,14 +386,16 @@ public class ActionConnect
                 
                 Connector connPipe1 = existingPipe.ConnectorManager.Connectors.Cast<Connector>().FirstOrDefault(c => c.Origin.DistanceTo(targetPoint) < 0.01);
                 Connector connPipe2 = newPipe.ConnectorManager.Connectors.Cast<Connector>().FirstOrDefault(c => c.Origin.DistanceTo(targetPoint) < 0.01);
+                if (farLink != null) newPipe.ConnectorManager.Connectors.Cast<Connector>().First(c => c.Origin.DistanceTo(line.GetEndPoint(1)) < 0.01).ConnectTo(farLink);
 
                 FamilyInstance tee = doc.Create.NewTeeFitting(connPipe1, connPipe2, fittingConnector);
                 
                 if (connPipe1 != null && connPipe2 != null)
                 {
-                    // The tee's branch is the connector that is neither run side and is still
-                    // open.
-                    newFittingConnector = tee.MEPModel.ConnectorManager.Connectors.Cast<Connector>().FirstOrDefault(c => c.Id != connPipe1.Id && c.Id != connPipe2.Id && !c.IsConnected);
+                    // The run sides are joined to the two pipes; the branch is joined to the
+                    // fitting by the tee itself, else it is the tee's connector still open.
+                    newFittingConnector = tee.MEPModel.ConnectorManager.Connectors.Cast<Connector>().FirstOrDefault(c => !c.IsConnected);
+                    if (newFittingConnector == null) return true;
                 }
             }
             else
@@ -418,7 +425,7 @@ public class ActionConnect
                 }
             }
 
-            // Runs only after the tee branch was found; otherwise the method reports false.
+            // Runs only after an open tee branch was found; otherwise the method reports false.
             if (newFittingConnector != null)
             {
                 var tempPipe = Pipe.Create(doc, systemTypeId, pipeTypeId, levelId, newFittingConnector.Origin, fittingPoint);
@@ -447,14 +454,14 @@ public class ActionConnect
         }
     }
 
-    private static void ConnectFittingWithPipe(Document doc, Element elem1, Connector closestFromElem1, Element elem2, Connector closestFromElem2)
+    private static bool ConnectFittingWithPipe(Document doc, Element elem1, Connector closestFromElem1, Element elem2, Connector closestFromElem2)
     {
         MEPCurve pipe = null;
         Connector fittingConnector = null;
         Connector pipeConnector = null;
         
         // Only a pipe-and-fitting pair is handled; two pipes or two fittings leave pipe null and
-        // nothing is done.
+        // false is returned.
         if (elem1 is MEPCurve && elem2 is FamilyInstance)
         {
             pipe = elem1 as MEPCurve;
@@ -470,8 +477,9 @@ public class ActionConnect
 
         if (pipe != null && fittingConnector != null && pipeConnector != null)
         {
-            ConnectParallelWithoutMoving(doc, pipe, fittingConnector);
+            return ConnectParallelWithoutMoving(doc, pipe, fittingConnector);
         }
+        return false;
     }
 
     /// <summary>

@@ -97,10 +97,11 @@ namespace PipingManager.Actions
 
                     foreach (Connector other in connector.AllRefs)
                     {
-                        if (!movingIds.Contains(other.Owner.Id))
+                        if (other.ConnectorType != ConnectorType.Logical && !movingIds.Contains(other.Owner.Id))
                         {
                             // Pairs are collected first so the AllRefs collection is not changed
-                            // while it is being walked.
+                            // while it is being walked; the logical link to the system is no
+                            // physical connection and is left alone.
                             connectionsToRestore.Add((connector, other));
                         }
                     }
@@ -150,7 +151,8 @@ namespace PipingManager.Actions
 
                 foreach (Connector connector in connectorManager.Connectors)
                 {
-                    foreach (Connector other in connector.AllRefs)
+                    // A snapshot, since disconnecting changes the references being walked.
+                    foreach (Connector other in connector.AllRefs.Cast<Connector>().ToList())
                     {
                         ElementId ownerId = other.Owner.Id;
 
@@ -188,9 +190,9 @@ namespace PipingManager.Actions
                 // are ignored.
                 if (!(el is Pipe || el is FamilyInstance || el is FlexPipe)) continue;
                 PipingSystem sys = GetSystemFromElement(el);
-                // Assumes the parameter exists on every accepted element; a family instance
-                // without it throws here.
-                ElementId typeId = el.get_Parameter(BuiltInParameter.RBS_PIPING_SYSTEM_TYPE_PARAM).AsElementId();
+                // A family instance without the parameter, such as a non-piping one, is ignored.
+                ElementId typeId = el.get_Parameter(BuiltInParameter.RBS_PIPING_SYSTEM_TYPE_PARAM)?.AsElementId();
+                if (typeId == null) continue;
                 if (!systemElementsMap.ContainsKey(typeId))
                 {
                     systemElementsMap[typeId] = [];
@@ -277,9 +279,8 @@ namespace PipingManager.Actions
             if (element == null)
                 return null;
 
-            // Flex pipes are not matched here, so they always return null and fall under
-            // InvalidElementId.
-            if (element is Pipe pipe)
+            // Pipes and flex pipes both carry their system as MEP curves.
+            if (element is MEPCurve pipe)
                 return pipe.MEPSystem as PipingSystem;
 
             if (element is FamilyInstance fi && fi.MEPModel != null)

@@ -22,13 +22,13 @@ namespace PipingManager.Actions
                     if (!view.IsTemplate)
                     {
                         // The template is removed first because an applied template would lock the
-                        // detail level.
+                        // detail level; sheets, schedules and legends have none to set.
                         if (view.ViewTemplateId != ElementId.InvalidElementId)
                         {
                             view.ViewTemplateId = ElementId.InvalidElementId;
                             viewVerification++;
                         }
-                        view.DetailLevel = ViewDetailLevel.Fine; 
+                        if (view.CanModifyDetailLevel()) view.DetailLevel = ViewDetailLevel.Fine;
                     }
                 }
                 tx.Commit();

@@ -54,7 +54,7 @@ namespace PipingManager.QueryHelpers
                         Value = s.Id
                     };
                 })
-                .Where(x => x.Name.Contains("(")) // 사용 중인 것만 필터링
+                .Where(x => countsBySystemName.ContainsKey(doc.GetElement(x.Value).Name)) // 사용 중인 것만 필터링
                 .OrderBy(x => x.Name)
                 .ToList();
 
@@ -72,7 +72,7 @@ namespace PipingManager.QueryHelpers
         /// </summary>
         public static IEnumerable<ElementCacheItem> QueryFilter(IEnumerable<ElementCacheItem> filtered, Document doc, ElementId pipeSystemNameId)
         {
-            var pipeSystem = doc.GetElement(pipeSystemNameId) as PipingSystem;
+            var pipeSystem = pipeSystemNameId == null ? null : doc.GetElement(pipeSystemNameId) as PipingSystem;
             // An unnamed system also leaves the input unfiltered.
             if (pipeSystem != null && !string.IsNullOrEmpty(pipeSystem.Name))
             {

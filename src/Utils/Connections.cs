@@ -1,6 +1,7 @@
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Plumbing;
 using System.Collections.Generic;
+using System.Linq;
 
 
 namespace PipingManager.Utils
@@ -35,7 +36,9 @@ namespace PipingManager.Utils
                 // Unconnected connectors have no references worth walking, so they are skipped
                 // before AllRefs is read.
                 if (!conn.IsConnected) continue;
-                foreach (Connector refConn in conn.AllRefs)
+                // A snapshot, since disconnecting changes the references; the logical link to the
+                // piping system is not a physical connection and cannot be cut.
+                foreach (Connector refConn in conn.AllRefs.Cast<Connector>().Where(r => r.ConnectorType != ConnectorType.Logical).ToList())
                 {
                     // Якщо елемент, до якого підключений коннектор, ВІДСУТНІЙ у списку вибраних
                     // тоді розриваємо з'єднання (робимо його "кінцевим")

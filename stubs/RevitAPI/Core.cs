@@ -68,7 +68,8 @@ public class Document
     public View ActiveView { get; set; }
     public Autodesk.Revit.Creation.Document Create => create ??= new Autodesk.Revit.Creation.Document(this);
 
-    public Element GetElement(ElementId id) => id is not null && elements.TryGetValue(id.Value, out var e) ? e : null;
+    public Element GetElement(ElementId id) =>
+        id is null ? throw new ArgumentNullException(nameof(id)) : elements.TryGetValue(id.Value, out var e) ? e : null;
     public Units GetUnits() => units;
     public void Regenerate() { } // geometry and connectors are always current
 

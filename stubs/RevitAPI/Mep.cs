@@ -14,6 +14,7 @@ public class Connector
     // Fittings only: place relative to the owner's LocationPoint, outward direction, radius.
     internal XYZ offset = XYZ.Zero, direction = XYZ.BasisZ;
     internal double radius;
+    internal ConnectorType type = ConnectorType.End;
 
     internal Connector(ConnectorManager manager, int id) { ConnectorManager = manager; Id = id; }
 
@@ -22,10 +23,11 @@ public class Connector
     public int Id { get; }
     public ConnectorProfileType Shape => ConnectorProfileType.Round;
     public Domain Domain => Domain.DomainPiping;
-    public ConnectorType ConnectorType => ConnectorType.End;
+    public ConnectorType ConnectorType => type;
     public MEPSystem MEPSystem => system;
     public bool IsConnected => links.Count > 0;
-    public ConnectorSet AllRefs => new(links);
+    // A connector in a system also refers to the system's logical connector.
+    public ConnectorSet AllRefs => new(system == null ? links : links.Append(system.logical));
     public XYZ Origin => CoordinateSystem.Origin;
 
     // BasisZ points out of the owner: a pipe's start faces back along the pipe, its end forward.
@@ -47,9 +49,12 @@ public class Connector
     }
 
     // Links both connectors; when only one side is in a system, the other side's network joins it.
+    // An end connector takes one physical link only.
     public void ConnectTo(Connector connector)
     {
         if (connector == null || connector == this || links.Contains(connector)) return;
+        if (IsConnected || connector.IsConnected)
+            throw new InvalidOperationException("The connector is already connected to another connector.");
         links.Add(connector);
         connector.links.Add(this);
         if (system != null && connector.system == null) system.Join(connector.Owner);
@@ -58,6 +63,8 @@ public class Connector
 
     public void DisconnectFrom(Connector connector)
     {
+        if (type == ConnectorType.Logical || connector?.type == ConnectorType.Logical)
+            throw new InvalidOperationException("A logical connection cannot be disconnected.");
         links.Remove(connector);
         connector?.links.Remove(this);
     }
@@ -220,6 +227,7 @@ public class MEPSystemType : ElementType
 public class MEPSystem : Element
 {
     internal readonly List<Connector> connectors = new();
+    internal readonly Connector logical;
     string name;
 
     internal MEPSystem(Document document, ElementId systemTypeId, string name) : base(document)
@@ -229,6 +237,8 @@ public class MEPSystem : Element
         for (int n = 1; string.IsNullOrEmpty(name); n++)
             if (!NameTaken(prefix + " " + n)) name = prefix + " " + n;
         this.name = name;
+        logical = new ConnectorManager(this, 1).list[0];
+        logical.type = ConnectorType.Logical;
     }
 
     public override string Name { get => name; set => name = value; }

@@ -8,6 +8,7 @@ namespace Autodesk.Revit.DB;
 
 public enum ViewDetailLevel { Undefined = 0, Coarse = 1, Medium = 2, Fine = 3 }
 public enum FillPatternTarget { Drafting = 0, Model = 1 }
+public enum ViewType { FloorPlan = 1, Schedule = 5, DrawingSheet = 6, Legend = 11 }
 
 public class View : Element
 {
@@ -15,21 +16,28 @@ public class View : Element
     ViewDetailLevel detailLevel = ViewDetailLevel.Coarse;
 
     // Stand-in: in Revit views are made by the View subclasses' Create methods.
-    public View(Document doc, string name, bool isTemplate = false) : base(doc) { Name = name; IsTemplate = isTemplate; }
+    public View(Document doc, string name, bool isTemplate = false, ViewType viewType = ViewType.FloorPlan) : base(doc)
+    {
+        (Name, IsTemplate, ViewType) = (name, isTemplate, viewType);
+    }
 
     internal override BuiltInCategory Cat => BuiltInCategory.OST_Views;
     public bool IsTemplate { get; }
+    public ViewType ViewType { get; }
     public ElementId ViewTemplateId { get; set; } = ElementId.InvalidElementId;
 
     View Template => IsTemplate ? null : Document.GetElement(ViewTemplateId) as View;
 
-    // An applied template controls the detail level: reading gives the template's, setting throws.
+    // Sheets, schedules and legends have no detail level; an applied template controls it:
+    // reading gives the template's, setting throws.
     public ViewDetailLevel DetailLevel
     {
         get => Template?.DetailLevel ?? detailLevel;
-        set => detailLevel = Template == null ? value
-            : throw new InvalidOperationException("The detail level is controlled by the view template.");
+        set => detailLevel = CanModifyDetailLevel() ? value
+            : throw new InvalidOperationException("The detail level of this view cannot be modified.");
     }
+
+    public bool CanModifyDetailLevel() => Template == null && ViewType is not (ViewType.Schedule or ViewType.DrawingSheet or ViewType.Legend);
 
     public void SetElementOverrides(ElementId elementId, OverrideGraphicSettings overrideGraphicSettings) =>
         overrides[elementId.Value] = overrideGraphicSettings.Copy();
@@ -86,10 +94,11 @@ public class OverrideGraphicSettings
 
 public class FillPattern
 {
-    // Stand-in: a named pattern without grids.
-    public FillPattern(string name, FillPatternTarget target) { Name = name; Target = target; }
+    // Stand-in: a named pattern, solid or hatched, without grids.
+    public FillPattern(string name, FillPatternTarget target, bool isSolidFill = true) { (Name, Target, IsSolidFill) = (name, target, isSolidFill); }
     public string Name { get; set; }
     public FillPatternTarget Target { get; set; }
+    public bool IsSolidFill { get; }
 }
 
 public class FillPatternElement : Element
@@ -99,8 +108,8 @@ public class FillPatternElement : Element
     internal FillPatternElement(Document document, FillPattern fillPattern) : base(document) { pattern = fillPattern; }
     public override string Name { get => pattern.Name; set => pattern.Name = value; }
     public static FillPatternElement Create(Document document, FillPattern fillPattern) =>
-        new(document, new FillPattern(fillPattern.Name, fillPattern.Target));
-    public FillPattern GetFillPattern() => new(pattern.Name, pattern.Target);
+        new(document, new FillPattern(fillPattern.Name, fillPattern.Target, fillPattern.IsSolidFill));
+    public FillPattern GetFillPattern() => new(pattern.Name, pattern.Target, pattern.IsSolidFill);
 
     public static FillPatternElement GetFillPatternElementByName(Document document, FillPatternTarget target, string name) =>
         document.elements.Values.OfType<FillPatternElement>()

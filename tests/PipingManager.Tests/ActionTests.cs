@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
 using Autodesk.Revit.DB;
+using Autodesk.Revit.DB.Plumbing;
 using Autodesk.Revit.UI;
 using PipingManager.Actions;
 using Xunit;
@@ -15,6 +16,16 @@ namespace PipingManager.Tests
     {
         private readonly TestModel _model = new TestModel();
 
+        // A fitting whose one open connector sits at the point and faces the direction.
+        private Connector OpenFittingEnd(XYZ at, XYZ direction)
+        {
+            var run = _model.Pipe(at - direction, at);
+            var gone = _model.Pipe(at, at + direction);
+            var union = _model.Doc.Create.NewUnionFitting(Connectors(run)[1], Connectors(gone)[0]);
+            _model.Doc.Delete(gone.Id);
+            return Connectors(union).Single(c => !c.IsConnected);
+        }
+
         [Fact]
         public void PositionChange_MovesSelection_AndCutsOnlyOutsideLinks()
         {
@@ -23,6 +34,7 @@ namespace PipingManager.Tests
             var c = _model.Pipe(P(20, 0), P(30, 0));
             Connectors(a)[1].ConnectTo(Connectors(b)[0]);
             Connectors(b)[1].ConnectTo(Connectors(c)[0]);
+            _model.System(_model.ColdWater, "CW 1", a, b, c);
 
             var result = ActionPosition.PositionChangeElements(_model.Doc, [a.Id, b.Id], 1, 2, 3, disconnect: true);
 
@@ -48,7 +60,7 @@ namespace PipingManager.Tests
         }
 
         [Fact]
-        public void ApplyColor_OverridesWholeNetwork_AndNeedsSolidFill()
+        public void ApplyColor_OverridesWholeNetwork_AndNeedsSolidDraftingFill()
         {
             var a = _model.Pipe(P(0, 0), P(10, 0));
             var b = _model.Pipe(P(10, 0), P(10, 10));
@@ -60,7 +72,10 @@ namespace PipingManager.Tests
             Assert.False(missing.Item1);
             Assert.False(string.IsNullOrEmpty(missing.Item2));
 
-            var solid = FillPatternElement.Create(_model.Doc, new FillPattern("<Solid fill>", FillPatternTarget.Drafting));
+            FillPatternElement.Create(_model.Doc, new FillPattern("Diagonal up", FillPatternTarget.Drafting, isSolidFill: false));
+            FillPatternElement.Create(_model.Doc, new FillPattern("Solid", FillPatternTarget.Model));
+            // A localized name, as in a non-English installation.
+            var solid = FillPatternElement.Create(_model.Doc, new FillPattern("<Remplissage de solide>", FillPatternTarget.Drafting));
             Assert.Equal((true, "Success"), ActionColor.ApplyColorToElements(_model.Doc, [system.Id], color));
             foreach (var element in new Element[] { a, b, elbow })
             {
@@ -89,6 +104,50 @@ namespace PipingManager.Tests
             var elbow = Assert.IsType<FamilyInstance>(Connectors(c)[1].AllRefs.Cast<Connector>().Single().Owner);
             Assert.Equal("Elbow", elbow.Symbol.FamilyName);
             Assert.Equal(elbow, Connectors(d)[0].AllRefs.Cast<Connector>().Single().Owner);
+
+            var flat = _model.Pipe(P(50, 0), P(60, 0));
+            var riser = _model.Pipe(P(60.2, 0, 0.2), P(60.2, 0, 10));
+
+            Assert.Equal((true, "Success: 1 from 1"), ActionConnect.ConnectSystems(_model.Doc, [flat.Id, riser.Id], 0.5));
+            var turn = Assert.IsType<FamilyInstance>(Connectors(flat)[1].AllRefs.Cast<Connector>().Single().Owner);
+            Assert.Equal(turn, Connectors(riser)[0].AllRefs.Cast<Connector>().Single().Owner);
+        }
+
+        [Fact]
+        public void ConnectSystems_BridgesFacingFittings_AndCountsOnlyJoinedPairs()
+        {
+            var end1 = OpenFittingEnd(P(10, 0), XYZ.BasisY);
+            var end2 = OpenFittingEnd(P(10, 0.2), -XYZ.BasisY);
+
+            Assert.Equal((true, "Success: 1 from 1"), ActionConnect.ConnectSystems(_model.Doc, [end1.Owner.Id, end2.Owner.Id], 0.5));
+            var bridge = Assert.IsType<Pipe>(end1.AllRefs.Cast<Connector>().Single().Owner);
+            Assert.Equal(bridge, end2.AllRefs.Cast<Connector>().Single().Owner);
+
+            // The fitting faces the pipe's connected end, so the pipe has no open end there to join.
+            var pipe = _model.Pipe(P(9, 5), P(10, 5));
+            Connectors(pipe)[1].ConnectTo(Connectors(_model.Pipe(P(10, 5), P(20, 5)))[0]);
+            var end3 = OpenFittingEnd(P(10, 5.3), -XYZ.BasisY);
+
+            Assert.Equal((true, "Success: 0 from 1"), ActionConnect.ConnectSystems(_model.Doc, [pipe.Id, end3.Owner.Id], 2));
+            Assert.False(end3.IsConnected);
+        }
+
+        [Fact]
+        public void ConnectParallelWithoutMoving_SplitsPipeWithTee_KeepsFarEndLink()
+        {
+            var main = _model.Pipe(P(0, 0), P(10, 0));
+            var next = _model.Pipe(P(10, 0), P(20, 0));
+            Connectors(main)[1].ConnectTo(Connectors(next)[0]);
+            var branch = OpenFittingEnd(P(5, 3), -XYZ.BasisY);
+
+            Assert.True(ActionConnect.ConnectParallelWithoutMoving(_model.Doc, main, branch));
+            var tee = Assert.IsType<FamilyInstance>(branch.AllRefs.Cast<Connector>().Single().Owner);
+            Assert.Equal("Tee", tee.Symbol.FamilyName);
+            Assert.True(Connectors(main)[1].Origin.IsAlmostEqualTo(P(5, 0)));
+            Assert.Equal(tee, Connectors(main)[1].AllRefs.Cast<Connector>().Single().Owner);
+            var rest = Assert.IsType<Pipe>(Connectors(next)[0].AllRefs.Cast<Connector>().Single().Owner);
+            Assert.NotEqual(main, rest);
+            Assert.Equal(tee, Connectors(rest)[0].AllRefs.Cast<Connector>().Single().Owner);
         }
 
         [Fact]
@@ -133,8 +192,9 @@ namespace PipingManager.Tests
             var template = new View(_model.Doc, "Template", isTemplate: true);
             var withTemplate = new View(_model.Doc, "Plan") { ViewTemplateId = template.Id };
             var plain = _model.Doc.ActiveView;
+            var sheet = new View(_model.Doc, "A101", viewType: ViewType.DrawingSheet);
 
-            int removed = ActionTemplateView.ChangeView(_model.Doc, [withTemplate, plain, template]);
+            int removed = ActionTemplateView.ChangeView(_model.Doc, [withTemplate, sheet, plain, template]);
 
             Assert.Equal(1, removed);
             Assert.Equal(ElementId.InvalidElementId, withTemplate.ViewTemplateId);

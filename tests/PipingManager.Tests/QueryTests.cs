@@ -166,6 +166,7 @@ namespace PipingManager.Tests
             Assert.Equal(Ids(_c), Ids(PipeSystemNameQuery.QueryFilter(_items, _m.Doc, _aux.Id)));
             Assert.Equal(Ids(_a, _b, _elbow), Ids(PipeSystemNameQuery.QueryFilter(_items, _m.Doc, _cold.Id)));
             Assert.Equal(Ids(_items), Ids(PipeSystemNameQuery.QueryFilter(_items, _m.Doc, ElementId.InvalidElementId)));
+            Assert.Equal(Ids(_items), Ids(PipeSystemNameQuery.QueryFilter(_items, _m.Doc, null)));
 
             _empty.Name = string.Empty; // an unnamed system filters nothing out either
             Assert.Equal(Ids(_items), Ids(PipeSystemNameQuery.QueryFilter(_items, _m.Doc, _empty.Id)));
