@@ -35,7 +35,7 @@ namespace PipingManager.Actions
                     var solidFillPatternId = new FilteredElementCollector(doc)
                         .OfClass(typeof(FillPatternElement))
                         .Cast<FillPatternElement>()
-                        .First(x => x.GetFillPattern().Target == FillPatternTarget.Drafting && x.GetFillPattern().IsSolidFill).Id;
+                        .First(x => x.GetFillPattern() is { Target: FillPatternTarget.Drafting, IsSolidFill: true }).Id;
                     // The surface colour shows only with a fill pattern set, so the solid drafting
                     // pattern is looked up by kind, not by its localized name; without one First
                     // throws.
