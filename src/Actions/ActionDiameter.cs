@@ -36,8 +36,7 @@ namespace PipingManager.Actions
                     changedCounter++;
                 }
 
-                var _uidoc = new UIDocument(doc);
-                _uidoc.RefreshActiveView();
+                new UIDocument(doc).RefreshActiveView();
                 parent.InitializeDataCache(doc);
                 return (true, $"Changed diameter of {changedCounter} elements");
             });

@@ -123,8 +123,7 @@ namespace PipingManager.Actions
 
         private static (bool, string) Refreshed(Document doc, QueryControl parent, string message)
         {
-            var _uidoc = new UIDocument(doc);
-            _uidoc.RefreshActiveView();
+            new UIDocument(doc).RefreshActiveView();
             parent.InitializeDataCache(doc);
             return (true, message);
         }

@@ -43,8 +43,6 @@ namespace PipingManager.Actions
                             ? CreateSystem(doc, systemTypes.Key, systemTypeNew)
                             : doc.GetElement(systemTypeId) as PipingSystemType;
 
-                        // sName is read here but not used further.
-                        var sName = (doc.GetElement(systemElements.Key) as PipingSystem)?.Name;
                         // Disconnecting from staying elements only matters when part of the
                         // network is left behind.
                         if (systemElements.Value.Count > 0)
@@ -57,8 +55,7 @@ namespace PipingManager.Actions
                     }
                 }
 
-                var _uidoc = new UIDocument(doc);
-                _uidoc.RefreshActiveView();
+                new UIDocument(doc).RefreshActiveView();
                 parent.InitializeDataCache(doc);
                 return (true, "Success Changed System Type");
             });

@@ -69,8 +69,7 @@ namespace PipingManager.Actions
                     return (false, $"Error: {string.Join(", ", errorMsgs)}");
                 }
 
-                var _uidoc = new UIDocument(doc);
-                _uidoc.RefreshActiveView();
+                new UIDocument(doc).RefreshActiveView();
                 parent.InitializeDataCache(doc);
                 return (true, "Successfully changed type");
             });

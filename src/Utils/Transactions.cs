@@ -91,10 +91,6 @@ namespace PipingManager.Utils
         /// <returns>True if the transaction and action succeed; otherwise, false.</returns>
         public static (bool, string) ActionTransactionGroup(Document doc, string header, Func<(bool, string)> action)
         {
-            // The handler is created but never attached, since a group has no failure options;
-            // each inner transaction handles its own failures.
-            RollbackOnErrors handler = new RollbackOnErrors();
-
             using (TransactionGroup tg = new TransactionGroup(doc, header))
             {
                 tg.Start();
