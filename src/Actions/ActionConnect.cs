@@ -72,10 +72,7 @@ public class ActionConnect
             {
                 // Revit internal length is feet; 1 ft = 304.8 mm, so 0.5 ft becomes 152.4 mm.
                 double distanceInMm = minDistance * 304.8;
-                long otherElemIdValue = closestConnector.Owner.Id.Value;
-                var elementPair = new ElementPair(
-                    new ElementId(connector.Owner.Id.Value),
-                    new ElementId(otherElemIdValue));
+                var elementPair = new ElementPair(elemId, closestConnector.Owner.Id);
 
                 // Two connectors of the same pair of elements can both find each other, so only
                 // the smaller distance is kept.
@@ -249,7 +246,7 @@ public class ActionConnect
                         }
                         else
                         {
-                            XYZ elbowPos = closest1.Origin;
+                            XYZ firstPos = closest1.Origin;
                             XYZ otherPos = closest2.Origin;
                             ElementId pipeTypeId = doc.GetDefaultElementTypeId(ElementTypeGroup.PipeType);
                             ElementId levelId = elem1.LevelId;
@@ -261,7 +258,7 @@ public class ActionConnect
                             {
                                 // The new pipe's ends are matched to the two connectors by which
                                 // origin each lies nearer.
-                                if (c.Origin.DistanceTo(elbowPos) < c.Origin.DistanceTo(otherPos))
+                                if (c.Origin.DistanceTo(firstPos) < c.Origin.DistanceTo(otherPos))
                                     tempConn1 = c;
                                 else
                                     tempConn2 = c;
@@ -285,10 +282,8 @@ public class ActionConnect
             }
             else
             {
-                if (elem1 is MEPCurve && elem2 is MEPCurve)
+                if (elem1 is MEPCurve curve1 && elem2 is MEPCurve curve2)
                 {
-                    var curve1 = elem1 as MEPCurve;
-                    var curve2 = elem2 as MEPCurve;
                     var location1 = curve1.Location as LocationCurve;
                     var location2 = curve2.Location as LocationCurve;
                     
@@ -462,15 +457,15 @@ public class ActionConnect
         
         // Only a pipe-and-fitting pair is handled; two pipes or two fittings leave pipe null and
         // false is returned.
-        if (elem1 is MEPCurve && elem2 is FamilyInstance)
+        if (elem1 is MEPCurve curve1 && elem2 is FamilyInstance)
         {
-            pipe = elem1 as MEPCurve;
+            pipe = curve1;
             pipeConnector = closestFromElem1;
             fittingConnector = closestFromElem2;
         }
-        else if (elem1 is FamilyInstance && elem2 is MEPCurve)
+        else if (elem1 is FamilyInstance && elem2 is MEPCurve curve2)
         {
-            pipe = elem2 as MEPCurve;
+            pipe = curve2;
             pipeConnector = closestFromElem2;
             fittingConnector = closestFromElem1;
         }
