@@ -456,10 +456,10 @@ namespace PipingManager
                     break;
 
                 case "System Type":
-                    var typesystemTypeId = GetSystemTypeId();
+                    var systemTypeId = GetSystemTypeId();
                     string systemTypeNew = ActionPipeSystemTypeNewText.Text;
                     // Validate: if Revit‐type‐id is invalid AND the new text box is empty → error
-                    if (typesystemTypeId == ElementId.InvalidElementId && string.IsNullOrWhiteSpace(systemTypeNew))
+                    if (systemTypeId == ElementId.InvalidElementId && string.IsNullOrWhiteSpace(systemTypeNew))
                     {
                         MessageBox.Show(
                             "Please enter a valid System Type name. The field cannot be empty.",
@@ -474,7 +474,7 @@ namespace PipingManager
                     {
                         _parent.ApplyActionResult(
                             ActionSystemType.ChangeSystemType(
-                                doc, ids, typesystemTypeId, systemTypeNew, _parent));
+                                doc, ids, systemTypeId, systemTypeNew, _parent));
                     };
                     _externalEvent.Raise();
                     break;

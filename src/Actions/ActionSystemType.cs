@@ -40,7 +40,7 @@ namespace PipingManager.Actions
                         var moveEls = ElementIdsToElements(moveIds, doc);
 
                         PipingSystemType newType = systemTypeId == ElementId.InvalidElementId
-                            ? CreateSystem(doc, systemTypes.Key, systemTypeNew)
+                            ? CreateSystemType(doc, systemTypes.Key, systemTypeNew)
                             : doc.GetElement(systemTypeId) as PipingSystemType;
 
                         // Disconnecting from staying elements only matters when part of the
@@ -49,7 +49,7 @@ namespace PipingManager.Actions
                         {
                             DisconnectElements(doc, moveIds, stayIds);
                         }
-                        // Throws if CreateSystem returned null, for example when systemTypeNew is
+                        // Throws if CreateSystemType returned null, for example when systemTypeNew is
                         // null.
                         MoveToNewPipingSystem(doc, moveEls, newType.Id);
                     }
@@ -243,7 +243,7 @@ namespace PipingManager.Actions
         /// Returns an existing type with the requested name if there is one, otherwise duplicates
         /// the current type under that name.
         /// </summary>
-        private static PipingSystemType CreateSystem(Document doc, ElementId currentTypeId, string? newTypeName)
+        private static PipingSystemType CreateSystemType(Document doc, ElementId currentTypeId, string? newTypeName)
         {
             // Null when the name is null or the current type cannot be found.
             PipingSystemType newType = null;

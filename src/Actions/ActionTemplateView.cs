@@ -16,7 +16,7 @@ namespace PipingManager.Actions
             using (Transaction tx = new Transaction(doc, "Reset Templates and Set Fine Detail"))
             {
                 tx.Start();
-                int viewVerification = 0;
+                int removedTemplates = 0;
                 foreach (View view in selectedViews)
                 {
                     if (!view.IsTemplate)
@@ -26,13 +26,13 @@ namespace PipingManager.Actions
                         if (view.ViewTemplateId != ElementId.InvalidElementId)
                         {
                             view.ViewTemplateId = ElementId.InvalidElementId;
-                            viewVerification++;
+                            removedTemplates++;
                         }
                         if (view.CanModifyDetailLevel()) view.DetailLevel = ViewDetailLevel.Fine;
                     }
                 }
                 tx.Commit();
-                return viewVerification;
+                return removedTemplates;
             }
         }
 

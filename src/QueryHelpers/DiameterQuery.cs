@@ -81,9 +81,9 @@ namespace PipingManager.QueryHelpers
             }
 
             // 3. Інші діаметри
-            var p4 = e.LookupParameter("Diameter");
+            var diameterParam = e.LookupParameter("Diameter");
             // Returns -1 when no diameter is found; LoadDiameters then leaves the element out.
-            return (p4 != null && p4.HasValue) ? p4.AsDouble() : -1;
+            return (diameterParam != null && diameterParam.HasValue) ? diameterParam.AsDouble() : -1;
         }
     }
 }
