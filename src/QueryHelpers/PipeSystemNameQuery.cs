@@ -40,6 +40,7 @@ namespace PipingManager.QueryHelpers
                 .OfCategory(BuiltInCategory.OST_PipingSystem) // 파이프 시스템 카테고리만 필터링
                 .WhereElementIsNotElementType()
                 .Cast<PipingSystem>()
+                .Where(s => countsBySystemName.ContainsKey(s.Name)) // 사용 중인 것만 필터링
                 .Select(s =>
                 {
                     // A system with no counted element keeps its bare name; cnt is the number of
@@ -54,7 +55,6 @@ namespace PipingManager.QueryHelpers
                         Value = s.Id
                     };
                 })
-                .Where(x => countsBySystemName.ContainsKey(doc.GetElement(x.Value).Name)) // 사용 중인 것만 필터링
                 .OrderBy(x => x.Name)
                 .ToList();
 
